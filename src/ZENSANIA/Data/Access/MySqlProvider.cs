@@ -17,6 +17,10 @@ namespace ZENSANIA.Data.Access {
         /// Keyed by the command text before rewriting; holds the rewritten text and parameters.
         /// </summary>
         Dictionary<string, DbCommand> _Commands = new Dictionary<string, DbCommand>();
+        public MySqlProvider()
+            : base() {
+            Connection = new MySqlConnection();
+        }
         public bool CommandCache {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get { return this._CommandCache; }
@@ -169,9 +173,10 @@ namespace ZENSANIA.Data.Access {
                     Monitor.Enter(this, ref locked);
                     if (!this._Commands.ContainsKey(key)) {
                         newCommand = new DbCommand { CommandText = command.CommandText };
-                        // The cache entry shares the same parameter collection object as the
-                        // command that was just rewritten.
-                        newCommand.Parameters = command.Parameters;
+                        // The cache entry keeps copies of the names and flags as the rewrite left
+                        // them, so the restore after the run does not change them.
+                        newCommand.Parameters = new ParameterCollection();
+                        newCommand.Parameters.AddRange(command.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
                         this._Commands.Add(key, newCommand);
                     }
                 }
@@ -184,6 +189,15 @@ namespace ZENSANIA.Data.Access {
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void InternalRestroeCommand(DbCommand command) {
+            if (command.Parameters == null) {
+                return;
+            }
+            // Drops the '?' prefix from the names that InternalRewriteCommand flagged.
+            for (int i = 0; i < command.Parameters.Count; i++) {
+                if (command.Parameters[i].Rewriter) {
+                    command.Parameters[i].ParameterName = command.Parameters[i].ParameterName.Substring(1);
+                }
+            }
         }
     }
 }

@@ -228,10 +228,10 @@ namespace ZENSANIA.Data.Access
                     {
                         DbCommand newStoredCommand = new DbCommand();
                         newStoredCommand.CommandText = o.CommandText;
-                        // The cached entry holds the same collection instance as this command, not
-                        // a copy. Later name changes on it, including ResetParameters, are seen
-                        // through the cache.
-                        newStoredCommand.Parameters = (ParameterCollection)o.Parameters;
+                        // The cached entry holds copies of the names and flags as the rewrite left
+                        // them, so ResetParameters does not change them.
+                        newStoredCommand.Parameters = new ParameterCollection();
+                        newStoredCommand.Parameters.AddRange(o.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
                         storedCommand = newStoredCommand;
                         commands.Add(key, storedCommand);
                     }

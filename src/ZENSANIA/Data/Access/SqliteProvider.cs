@@ -185,7 +185,7 @@ namespace ZENSANIA.Data.Access
                 }
 
                 // Stores the value to next use (cache)
-                command.Parameters[at2].ParameterName = parameterValue.Replace(ZENSANIA.Data.Properties.Resources.ErrorDelegateNull, string.Empty).Replace(ZENSANIA.Data.Properties.Resources.ProcedureContentFound, string.Empty);                
+                command.Parameters[at2].ParameterName = parameterValue.Replace(Resources.StringTable.GetString(1426), string.Empty).Replace(Resources.StringTable.GetString(1756), string.Empty);                
             }
 
             // Finds the ? (interrogation char) position and replaces it by the parameter name
@@ -224,8 +224,11 @@ namespace ZENSANIA.Data.Access
                 // do not replace it.
                 if (_dictCommand.ContainsKey(commandText)) return;
 
+                // The cached entry keeps copies of the names and flags as the rewrite left them,
+                // so the revert after the run does not change them.
                 DbCommand cmdAux;
-                cmdAux = new DbCommand() { CommandText = command.CommandText, Parameters = command.Parameters,};
+                cmdAux = new DbCommand() { CommandText = command.CommandText, Parameters = new ParameterCollection(),};
+                cmdAux.Parameters.AddRange(command.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
 
                 // The key is checked again under the lock so that two callers rewriting the same
                 // text at once add only one entry. Without the check, Dictionary.Add would throw

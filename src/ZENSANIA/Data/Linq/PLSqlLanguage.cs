@@ -8,7 +8,7 @@ namespace ZENSANIA.Data.Linq
 {
     public class PLSqlLanguage : QueryLanguage
     {
-        private OracleCommandBuilder commandBuilder;
+        private OracleCommandBuilder commandBuilder = new OracleCommandBuilder();
 
         public override string Quote(string name)
         {
@@ -29,7 +29,7 @@ namespace ZENSANIA.Data.Linq
 
         public override string Format(Expression expression)
         {
-            return ExpressionFormatter.Format(expression);
+            return GB9VlgwZivE1ABlyjL.SqlFormatter.Translate(expression);
         }
 
         public override string GetCountText(string commandText)
@@ -62,7 +62,7 @@ namespace ZENSANIA.Data.Linq
             }
 
             string q = commandText.Trim();
-            var index = q.IndexOf(" ORDER BY ", StringComparison.OrdinalIgnoreCase);
+            var index = q.IndexOf("FROM", StringComparison.OrdinalIgnoreCase);
             string x = q.Substring(6, index - 6).Trim();
 
             var sb = new StringBuilder();
