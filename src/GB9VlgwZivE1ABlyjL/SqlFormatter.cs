@@ -1019,7 +1019,8 @@ namespace GB9VlgwZivE1ABlyjL
                 return;
             }
 
-            switch (Type.GetTypeCode(value.GetType()))
+            // An enum reads as the type code of its underlying type, so it is sent to the Object case.
+            switch (value.GetType().IsEnum ? TypeCode.Object : Type.GetTypeCode(value.GetType()))
             {
                 case TypeCode.Boolean:
                     // Booleans are written as 1 or 0.
