@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Linq.Expressions;
 using Resources;
 using Xunit;
 using ZENSANIA.Data.Access;
@@ -40,8 +41,12 @@ namespace ZENSANIA.Data.Tests
         }
 
         [Fact]
-        public void EachLanguageQuotesNames()
+        public void EachLanguageQuotesNamesAndTranslatesTheTreeAsGiven()
         {
+            Expression tree = Expression.Constant(1);
+            Assert.Same(tree, new MySqlLanguage().Translate(tree));
+            Assert.Same(tree, new PLSqlLanguage().Translate(tree));
+            Assert.Same(tree, new SqliteLanguage().Translate(tree));
             Assert.Equal("`order`", new MySqlLanguage().Quote("order"));
             Assert.Equal("\"ORDER\"", new PLSqlLanguage().Quote("order"));
             Assert.Equal("[ORDER]", new PLSqlLanguage().Quote("[order]"));

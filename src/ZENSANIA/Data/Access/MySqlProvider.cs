@@ -17,8 +17,7 @@ namespace ZENSANIA.Data.Access {
         /// Keyed by the command text before rewriting; holds the rewritten text and parameters.
         /// </summary>
         Dictionary<string, DbCommand> _Commands = new Dictionary<string, DbCommand>();
-        public MySqlProvider()
-            : base() {
+        public MySqlProvider() {
             Connection = new MySqlConnection();
         }
         public bool CommandCache {
