@@ -174,8 +174,7 @@ namespace ZENSANIA.Data.Access {
                         newCommand = new DbCommand { CommandText = command.CommandText };
                         // The cache entry keeps copies of the names and flags as the rewrite left
                         // them, so the restore after the run does not change them.
-                        newCommand.Parameters = new ParameterCollection();
-                        newCommand.Parameters.AddRange(command.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
+                        newCommand.Parameters = command.Parameters.CopyNames();
                         this._Commands.Add(key, newCommand);
                     }
                 }

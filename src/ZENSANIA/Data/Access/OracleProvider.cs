@@ -230,8 +230,7 @@ namespace ZENSANIA.Data.Access
                         newStoredCommand.CommandText = o.CommandText;
                         // The cached entry holds copies of the names and flags as the rewrite left
                         // them, so ResetParameters does not change them.
-                        newStoredCommand.Parameters = new ParameterCollection();
-                        newStoredCommand.Parameters.AddRange(o.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
+                        newStoredCommand.Parameters = o.Parameters.CopyNames();
                         storedCommand = newStoredCommand;
                         commands.Add(key, storedCommand);
                     }

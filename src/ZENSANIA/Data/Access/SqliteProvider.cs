@@ -227,8 +227,7 @@ namespace ZENSANIA.Data.Access
                 // The cached entry keeps copies of the names and flags as the rewrite left them,
                 // so the revert after the run does not change them.
                 DbCommand cmdAux;
-                cmdAux = new DbCommand() { CommandText = command.CommandText, Parameters = new ParameterCollection(),};
-                cmdAux.Parameters.AddRange(command.Parameters.ConvertAll(x => new Parameter { Name = x.Name, Rewriter = x.Rewriter }));
+                cmdAux = new DbCommand() { CommandText = command.CommandText, Parameters = command.Parameters.CopyNames(),};
 
                 // The key is checked again under the lock so that two callers rewriting the same
                 // text at once add only one entry. Without the check, Dictionary.Add would throw
