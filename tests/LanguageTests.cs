@@ -25,6 +25,8 @@ namespace ZENSANIA.Data.Tests
 
             Assert.Equal(new[] { 3, 4 }, Ids(provider, language.GetSkipText("SELECT ID, NAME FROM PAGED ORDER BY ID", 2, 2)));
             Assert.Equal(new[] { 3, 4 }, Ids(provider, language.GetSkipText("SELECT ID, NAME FROM PAGED", 2, 2)));
+            Assert.Equal(new[] { 3, 4 }, Ids(provider, language.GetSkipText("SELECT ID, NAME FROM PAGED ORDER BY ID DESC", 1, 2)));
+            Assert.Equal(new[] { 4, 5 }, Ids(provider, language.GetSkipText("SELECT ID, NAME FROM PAGED ORDER BY ID", 3, 0)));
             Assert.Equal("SELECT ID FROM PAGED", language.GetSkipText("SELECT ID FROM PAGED", 0, 0));
         }
 

@@ -77,7 +77,8 @@ namespace ZENSANIA.Data.Linq{
 			stringBuilder.Append("\n");
 			stringBuilder.Append("\t" + text + "\n");
 			// MySQL reads LIMIT as offset then row count, so skip 20 and take 10 returns rows 21
-			// to 30.
+			// to 30. With no take, the row count is the largest MySQL reads, so all rows after the
+			// offset come back.
 			stringBuilder.Append(string.Concat(new object[]
 			{
 				") AS T\n",
@@ -85,7 +86,7 @@ namespace ZENSANIA.Data.Linq{
 				"\nLIMIT ",
 				skip,
 				",",
-				take,
+				take > 0 ? (ulong)take : ulong.MaxValue,
 				"\n"
 			}));
 			stringBuilder.Append("\n");

@@ -62,8 +62,8 @@ namespace ZENSANIA.Data.Linq
             }
 
             string q = commandText.Trim();
-            var index = q.IndexOf("FROM", StringComparison.OrdinalIgnoreCase);
-            string x = q.Substring(6, index - 6).Trim();
+            var index = q.IndexOf(" ORDER BY ", StringComparison.OrdinalIgnoreCase);
+            string x = index > -1 ? q.Substring(index + 10) : q.Substring(6, q.IndexOf("FROM", StringComparison.OrdinalIgnoreCase) - 6).Trim();
 
             var sb = new StringBuilder();
             sb.Append("SELECT * FROM ( select OBOJRO_MERCURY.*, ROW_NUMBER() OVER (order by " + x + ") AS OBOJRO_MERCURY_RN from");
@@ -71,8 +71,13 @@ namespace ZENSANIA.Data.Linq
             sb.Append(" " + q + " ");
             sb.Append(") OBOJRO_MERCURY) ");
             // Rows are numbered from 1, so skip 20 and take 10 keep rows 21 to 30: at most 30 and
-            // above 20.
-            sb.Append("where OBOJRO_MERCURY_RN <= " + (skip + take) + " and");
+            // above 20. With no take, every row above skip is kept.
+            sb.Append("where");
+            if (take > 0)
+            {
+                sb.Append(" OBOJRO_MERCURY_RN <= " + (skip + take) + " and");
+            }
+
             sb.Append(" OBOJRO_MERCURY_RN > " + skip + " ");
 
             return sb.ToString();
