@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
 using System.Text;
@@ -16,7 +17,7 @@ namespace ZENSANIA.Data.Access {
         /// <summary>
         /// Keyed by the command text before rewriting; holds the rewritten text and parameters.
         /// </summary>
-        Dictionary<string, DbCommand> _Commands = new Dictionary<string, DbCommand>();
+        ConcurrentDictionary<string, DbCommand> _Commands = new ConcurrentDictionary<string, DbCommand>();
         public MySqlProvider() {
             Connection = new MySqlConnection();
         }
@@ -28,7 +29,9 @@ namespace ZENSANIA.Data.Access {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void InternalFillDataSet(DataSet ds, IDbCommand cmd) {
-            new MySqlDataAdapter((MySqlCommand)cmd).Fill(ds);
+            using (MySqlDataAdapter adapter = new MySqlDataAdapter((MySqlCommand)cmd)) {
+                adapter.Fill(ds);
+            }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override IDbDataParameter ToIDbDataParameter(Parameter parameter, IDbCommand cmd) {
@@ -75,22 +78,28 @@ namespace ZENSANIA.Data.Access {
             if (command.Rewriter) {
                 this.InternalRewriteCommand(command);
             }
-            int result = base.Execute(command);
-            if (command.Rewriter) {
-                this.InternalRestroeCommand(command);
+            try {
+                return base.Execute(command);
             }
-            return result;
+            finally {
+                if (command.Rewriter) {
+                    this.InternalRestroeCommand(command);
+                }
+            }
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override object Query(DbCommand command) {
             if (command.Rewriter) {
                 this.InternalRewriteCommand(command);
             }
-            object result = base.Query(command);
-            if (command.Rewriter) {
-                this.InternalRestroeCommand(command);
+            try {
+                return base.Query(command);
             }
-            return result;
+            finally {
+                if (command.Rewriter) {
+                    this.InternalRestroeCommand(command);
+                }
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -165,7 +174,7 @@ namespace ZENSANIA.Data.Access {
                 }
             }
             // Double-checked under a lock so concurrent callers add each key only once. The
-            // unlocked TryGetValue and ContainsKey still read the dictionary outside the lock.
+            // concurrent dictionary's reads need no lock.
             if (CommandCache && !this._Commands.ContainsKey(key)) {
                 bool locked = false;
                 try {
@@ -175,7 +184,7 @@ namespace ZENSANIA.Data.Access {
                         // The cache entry keeps copies of the names and flags as the rewrite left
                         // them, so the restore after the run does not change them.
                         newCommand.Parameters = command.Parameters.CopyNames();
-                        this._Commands.Add(key, newCommand);
+                        this._Commands.TryAdd(key, newCommand);
                     }
                 }
                 finally {

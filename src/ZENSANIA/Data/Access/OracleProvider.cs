@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.OracleClient;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text;
 
@@ -9,13 +10,13 @@ namespace ZENSANIA.Data.Access
     public sealed class OracleProvider : AbstractProvider
     {
         private bool commandCache = false;
-        private Dictionary<string, DbCommand> commands;
+        private ConcurrentDictionary<string, DbCommand> commands;
 
         public OracleProvider()
             : base()
         {
             Connection = new OracleConnection();
-            commands = new Dictionary<string, DbCommand>();
+            commands = new ConcurrentDictionary<string, DbCommand>();
         }
 
         public bool CommandCache
@@ -32,8 +33,10 @@ namespace ZENSANIA.Data.Access
         protected override void InternalFillDataSet(DataSet ds, IDbCommand cmd)
         {
             // The adapter opens and closes the connection itself if it is not already open.
-            OracleDataAdapter oa = new OracleDataAdapter((OracleCommand)cmd);
-            oa.Fill(ds);
+            using (OracleDataAdapter oa = new OracleDataAdapter((OracleCommand)cmd))
+            {
+                oa.Fill(ds);
+            }
         }
 
         /// <summary>
@@ -46,12 +49,13 @@ namespace ZENSANIA.Data.Access
             OracleParameter p = parameter.ToIDbDataParameter(cmd) as OracleParameter;
             p.Direction = parameter.Direction;
             p.Value = parameter.Value;
-            // A table parameter becomes a new cursor parameter carrying only name and value. The
-            // converted parameter p, with its direction, is discarded.
+            // A table parameter becomes a new cursor parameter carrying name, direction and value.
+            // The converted parameter p is discarded.
             if (parameter.IsTable)
             {
                 return new OracleParameter(parameter.Name, OracleType.Cursor)
                 {
+                    Direction = parameter.Direction,
                     Value = parameter.Value
                 };
             }
@@ -73,10 +77,11 @@ namespace ZENSANIA.Data.Access
                         string stringValue = parameter.Value as string;
                         // Strings over 2000 characters are bound as NClob, and shorter or
                         // non-string values stay NVarChar. Like the cursor case, the returned
-                        // parameter is new and does not keep the direction.
+                        // parameter is new and keeps the direction.
                         if (stringValue.Length > 2000)
                             return new OracleParameter(parameter.Name, OracleType.NClob)
                             {
+                                Direction = parameter.Direction,
                                 Value = stringValue
                             };
                     }
@@ -85,11 +90,11 @@ namespace ZENSANIA.Data.Access
                 case DbType.Binary:
                     p.OracleType = OracleType.LongRaw;
                     // A size of zero becomes 32. A size over 2000 switches to a new Blob parameter
-                    // holding only name and value.
+                    // holding name, direction and value.
                     if (p.Size == 0)
                         p.Size = 32;
                     if (p.Size > 2000)
-                        return new OracleParameter(parameter.Name, OracleType.Blob) { Value = parameter.Value };
+                        return new OracleParameter(parameter.Name, OracleType.Blob) { Direction = parameter.Direction, Value = parameter.Value };
                     break;
                 case DbType.StringFixedLength:
                     p.OracleType = OracleType.NChar;
@@ -105,14 +110,19 @@ namespace ZENSANIA.Data.Access
         /// <returns>Returns affected row count</returns>
         public override int Execute(DbCommand command)
         {
-            // The rewrite runs before the base call, and names are restored after it. If the base
-            // call throws, the restore is skipped and the parameters keep their ':' prefix.
+            // The rewrite runs before the base call, and names are restored after it, also when the
+            // base call throws.
             if (command.Rewriter == true)
                 PrepareCommandSQL(command);
-            int result = base.Execute(command);
-            if (command.Rewriter == true)
-                ResetParameters(command);
-            return result;
+            try
+            {
+                return base.Execute(command);
+            }
+            finally
+            {
+                if (command.Rewriter == true)
+                    ResetParameters(command);
+            }
         }
 
         /// <summary>
@@ -122,13 +132,18 @@ namespace ZENSANIA.Data.Access
         /// <returns>For <see cref="CommandType.StoredProcedure">CommandType.StoredProcedure</see> returns value of the output or returned value. Otherwise may return <see cref="DataTable">DataTable</see> or <see cref="DataSet">DataSet</see> object</returns>
         public override object Query(DbCommand command)
         {
-            // Same order as Execute. If the base call throws, the names stay prefixed.
+            // Same order as Execute, with the names restored also when the base call throws.
             if (command.Rewriter == true)
                 PrepareCommandSQL(command);
-            object result = base.Query(command);
-            if (command.Rewriter == true)
-                ResetParameters(command);
-            return result;
+            try
+            {
+                return base.Query(command);
+            }
+            finally
+            {
+                if (command.Rewriter == true)
+                    ResetParameters(command);
+            }
         }
 
         /// <summary>
@@ -216,12 +231,11 @@ namespace ZENSANIA.Data.Access
             }
             o.CommandText = sb.ToString();
             // This pre-check tests the rewritten text while the add tests the original key. Only
-            // the inner check prevents a duplicate-key exception.
+            // the inner check tests the key itself.
             if (CommandCache == true && commands.ContainsKey(o.CommandText) == false)
             {
-                // The dictionary is not thread-safe. Adds are serialized on this instance and the
-                // key is checked again inside the lock, but the TryGetValue and ContainsKey reads
-                // above run outside it.
+                // Reads of the concurrent dictionary need no lock. Adds are serialized on this
+                // instance and the key is checked again inside the lock.
                 lock (this)
                 {
                     if (commands.ContainsKey(key) == false)
@@ -232,7 +246,7 @@ namespace ZENSANIA.Data.Access
                         // them, so ResetParameters does not change them.
                         newStoredCommand.Parameters = o.Parameters.CopyNames();
                         storedCommand = newStoredCommand;
-                        commands.Add(key, storedCommand);
+                        commands.TryAdd(key, storedCommand);
                     }
                 }
             }

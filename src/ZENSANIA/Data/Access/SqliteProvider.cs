@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -14,7 +15,7 @@ namespace ZENSANIA.Data.Access
     {
         private bool _commandCache;
 
-        private Dictionary<string, DbCommand> _dictCommand;
+        private ConcurrentDictionary<string, DbCommand> _dictCommand;
 
         /// <summary>
         /// This is the constructor.
@@ -23,7 +24,7 @@ namespace ZENSANIA.Data.Access
         {
             // Rewritten command texts are cached here per provider instance, but only while
             // CommandCache is true.
-            _dictCommand = new Dictionary<string, DbCommand>();
+            _dictCommand = new ConcurrentDictionary<string, DbCommand>();
             
             Connection = new SQLiteConnection();
         }
@@ -46,7 +47,10 @@ namespace ZENSANIA.Data.Access
         {
             // The adapter fills the data set from the command as given; no placeholder rewrite is
             // done here.
-            new SQLiteDataAdapter((SQLiteCommand)cmd).Fill(ds);
+            using (SQLiteDataAdapter adapter = new SQLiteDataAdapter((SQLiteCommand)cmd))
+            {
+                adapter.Fill(ds);
+            }
         }
 
         /// <summary>
@@ -77,16 +81,19 @@ namespace ZENSANIA.Data.Access
             }
 
             // The rewrite happens before the base call so the database sees named parameters. The
-            // revert happens after it so the caller's parameter names look as they did before the
-            // call.
-            int ret = base.Execute(command);
-
-            if (command.Rewriter)
+            // revert happens after it, also when it throws, so the caller's parameter names look as
+            // they did before the call.
+            try
             {
-                RevertChangeCommandWithNamedParameter(command);
+                return base.Execute(command);
             }
-            
-            return ret;
+            finally
+            {
+                if (command.Rewriter)
+                {
+                    RevertChangeCommandWithNamedParameter(command);
+                }
+            }
         }
 
         /// <summary>
@@ -102,14 +109,17 @@ namespace ZENSANIA.Data.Access
             }
 
             // The same rewrite and revert order as in Execute applies to scalar queries.
-            object ret = base.Query(command);
-
-            if (command.Rewriter)
+            try
             {
-                RevertChangeCommandWithNamedParameter(command);
+                return base.Query(command);
             }
-
-            return ret;
+            finally
+            {
+                if (command.Rewriter)
+                {
+                    RevertChangeCommandWithNamedParameter(command);
+                }
+            }
         }
 
         /// <summary>
@@ -230,12 +240,11 @@ namespace ZENSANIA.Data.Access
                 cmdAux = new DbCommand() { CommandText = command.CommandText, Parameters = command.Parameters.CopyNames(),};
 
                 // The key is checked again under the lock so that two callers rewriting the same
-                // text at once add only one entry. Without the check, Dictionary.Add would throw
-                // on the duplicate key.
+                // text at once add only one entry.
                 lock (this)
                 {
                     if (!_dictCommand.ContainsKey(commandText))
-                        _dictCommand.Add(commandText, cmdAux);
+                        _dictCommand.TryAdd(commandText, cmdAux);
                 }
             }
         }
