@@ -125,6 +125,10 @@ namespace ZENSANIA.Data.Tests
                 new[] { new OrderExpression(OrderType.Ascending, Col(a, "id")) }, false, Expression.Constant(10));
             Assert.Equal(T(3152, A(0), 3040, "id", NL(0), 3240, "people", 5330, A(0), NL(0), 3318, A(0), 3040, "name",
                 NL(0), 3340, A(0), 3040, "id", 5266, 5296), Format(select));
+
+            SelectExpression filtered = new SelectExpression(new TableAlias(), new[] { new ColumnDeclaration("id", Col(a, "id")) },
+                new TableExpression(a, "people"), new BetweenExpression(Col(a, "id"), Expression.Constant(1), Expression.Constant(5), false), null, null, false, null);
+            Assert.Equal(T(3152, A(0), 3040, "id", NL(0), 3240, "people", 5330, A(0), NL(0), 3254, A(0), 3040, "id", 3758, "1", 3744, "5"), Format(filtered));
         }
 
         [Fact]
@@ -132,6 +136,7 @@ namespace ZENSANIA.Data.Tests
         {
             Assert.Equal(T(920, "name", 2414, 150), Format(Expression.Equal(Name, Expression.Constant(null, typeof(string)))));
             Assert.Equal(T(920, "name", 2414, 150), Format(Expression.Equal(Expression.Constant(null, typeof(string)), Name)));
+            Assert.Equal(T(920, 2648, 0, "name", 2414, 150), Format(Expression.NotEqual(Name, Expression.Constant(null, typeof(string)))));
             Assert.Equal(T("name", 2414), Format(new IsNullExpression(Name)));
             Assert.Equal(T("id", 3798, "1", 1098, "2", 150),
                 Format(new InExpression(Id, new Expression[] { Expression.Constant(1), Expression.Constant(2) })));

@@ -473,12 +473,13 @@ namespace GB9VlgwZivE1ABlyjL
                 return m;
             }
 
-            if (name == StringTable.AchIqTDxew(748) && m.Object.Type != typeof(string))
+            if (name == StringTable.AchIqTDxew(748) && (m.Object ?? m.Arguments[0]).Type != typeof(string))
             {
-                // The collection comes from the constant inside a NamedValueExpression. Its items
-                // are written inline as literals rather than sent as a parameter. A value that is
-                // not IEnumerable writes nothing at all.
-                IEnumerable values = ((ConstantExpression)((NamedValueExpression)m.Object).Value).Value as IEnumerable;
+                // The collection, the instance or the static form's first argument, comes from the
+                // constant inside a NamedValueExpression. Its items are written inline as literals
+                // rather than sent as a parameter. A value that is not IEnumerable writes nothing
+                // at all.
+                IEnumerable values = ((ConstantExpression)((NamedValueExpression)(m.Object ?? m.Arguments[0])).Value).Value as IEnumerable;
                 if (values == null)
                     return m;
 
@@ -525,14 +526,17 @@ namespace GB9VlgwZivE1ABlyjL
                     if (list.Length > 0)
                         list.Append(StringTable.AchIqTDxew(1750));
 
-                    if (itemType == typeof(DateTime))
+                    // Each item is quoted by its own type, so nullable items and the items of an
+                    // object list are quoted as their values are; a null item keeps the item type.
+                    Type type = enumerator.Current == null ? itemType : enumerator.Current.GetType();
+                    if (type == typeof(DateTime))
                     {
                         var date = (DateTime)enumerator.Current;
                         list.Append(quote);
                         list.Append(date.ToString(StringTable.AchIqTDxew(5116)));
                         list.Append(quote);
                     }
-                    else if (itemType == typeof(string) || itemType == typeof(Guid))
+                    else if (type == typeof(string) || type == typeof(Guid))
                     {
                         // A null string or Guid becomes an empty quoted value. Embedded quote text
                         // is doubled so it stays part of the value.
@@ -541,6 +545,11 @@ namespace GB9VlgwZivE1ABlyjL
                         list.Append(text.Replace(quote, quote + quote));
                         list.Append(quote);
                     }
+                    else if (enumerator.Current == null)
+                    {
+                        // Any other null item writes the same text as a null literal.
+                        list.Append(StringTable.AchIqTDxew(2940));
+                    }
                     else
                     {
                         list.Append(enumerator.Current.ToString());
@@ -548,7 +557,7 @@ namespace GB9VlgwZivE1ABlyjL
                 }
 
                 sb.Append(StringTable.AchIqTDxew(920));
-                Visit(m.Arguments[0]);
+                Visit(m.Object == null ? m.Arguments[1] : m.Arguments[0]);
                 sb.Append(string.Format(StringTable.AchIqTDxew(1812), list.ToString()));
                 sb.Append(StringTable.AchIqTDxew(150));
                 return m;
@@ -724,13 +733,15 @@ namespace GB9VlgwZivE1ABlyjL
                     if (b.NodeType == ExpressionType.Equal || b.NodeType == ExpressionType.NotEqual)
                     {
                         // For Equal and NotEqual, a null constant writes only the other operand
-                        // followed by the suffix VisitIsNull uses, with no operator. The right
-                        // side is checked first; a null on the left counts only when the right
-                        // side is not a constant.
+                        // followed by the suffix VisitIsNull uses, with no operator; NotEqual puts
+                        // the boolean negation before it. The right side is checked first; a null
+                        // on the left counts only when the right side is not a constant.
+                        string negation = b.NodeType == ExpressionType.NotEqual ? StringTable.AchIqTDxew(2648) + StringTable.AchIqTDxew(0) : string.Empty;
                         if (right.NodeType == ExpressionType.Constant)
                         {
                             if (((ConstantExpression)right).Value == null)
                             {
+                                sb.Append(negation);
                                 Visit(left);
                                 sb.Append(StringTable.AchIqTDxew(2414));
                                 break;
@@ -738,6 +749,7 @@ namespace GB9VlgwZivE1ABlyjL
                         }
                         else if (left.NodeType == ExpressionType.Constant && ((ConstantExpression)left).Value == null)
                         {
+                            sb.Append(negation);
                             Visit(right);
                             sb.Append(StringTable.AchIqTDxew(2414));
                             break;
@@ -1184,7 +1196,7 @@ namespace GB9VlgwZivE1ABlyjL
                 sb.Append(string.Format(StringTable.AchIqTDxew(5266), select.Take));
 
             var page = select.Where as BetweenExpression;
-            if (page != null)
+            if (page != null && page.Skip)
             {
                 // The paging bounds must be BinaryExpression nodes that
                 // ExpressionEvaluator.zTPIN7dOg can reduce to ints.
