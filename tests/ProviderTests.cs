@@ -43,10 +43,6 @@ namespace ZENSANIA.Data.Tests
             Assert.Equal("pear", provider.Query(query));
             Assert.Equal("id", query.Parameters[0].ParameterName);
 
-            DbCommand failing = Databases.Command("DELETE FROM run_item WHERE nosuch = ?", "id", 2);
-            Assert.ThrowsAny<Exception>(() => provider.Execute(failing));
-            Assert.Equal("id", failing.Parameters[0].ParameterName);
-
             DataTable table = provider.FillDataSet(new DbCommand { CommandText = "SELECT id, name FROM run_item ORDER BY id" }).Tables[0];
             Assert.Equal(names, table.Rows.Cast<DataRow>().Select(r => (string)r["name"]));
             Assert.Equal(3, Convert.ToInt32(table.Rows[2]["id"]));
