@@ -21,7 +21,7 @@ namespace ZENSANIA.Data.Linq{
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public override string Format(Expression expression)
 		{
-            return GB9VlgwZivE1ABlyjL.SqlFormatter.Translate(expression);
+            return SqlFormatter.Translate(expression);
         }
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public override string GetCountText(string commandText)

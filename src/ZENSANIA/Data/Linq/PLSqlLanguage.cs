@@ -29,7 +29,7 @@ namespace ZENSANIA.Data.Linq
 
         public override string Format(Expression expression)
         {
-            return GB9VlgwZivE1ABlyjL.SqlFormatter.Translate(expression);
+            return SqlFormatter.Translate(expression);
         }
 
         public override string GetCountText(string commandText)

@@ -21,7 +21,7 @@ namespace ZENSANIA.Data.Linq {
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override string Format(System.Linq.Expressions.Expression expression) {
-            return GB9VlgwZivE1ABlyjL.SqlFormatter.Translate(expression);
+            return SqlFormatter.Translate(expression);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override string GetCountText(string commandText) {

@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Text;
-using ZENSANIA.Data.Linq;
 using ZENSANIA.Data.ORM;
 using StringTable = Resources.StringTable;
 using ExpressionEvaluator = ExpressionEvaluation.ExpressionEvaluator;
 
-namespace GB9VlgwZivE1ABlyjL
+namespace ZENSANIA.Data.Linq
 {
     internal partial class SqlFormatter : DbExpressionVisitor
     {

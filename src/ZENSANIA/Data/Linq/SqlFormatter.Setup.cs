@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
-using ZENSANIA.Data.Linq;
 
-namespace GB9VlgwZivE1ABlyjL
+namespace ZENSANIA.Data.Linq
 {
     internal partial class SqlFormatter
     {
