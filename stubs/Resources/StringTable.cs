@@ -16,21 +16,5 @@ namespace Resources
         {
             return "[#" + id + "]";
         }
-
-        /// <summary>
-        /// The same as <see cref="GetString"/>, under the name its callers use.
-        /// </summary>
-        public static string FromId(int id)
-        {
-            return GetString(id);
-        }
-
-        /// <summary>
-        /// The same as <see cref="GetString"/>, under the name its callers use.
-        /// </summary>
-        public static string AchIqTDxew(int id)
-        {
-            return GetString(id);
-        }
     }
 }

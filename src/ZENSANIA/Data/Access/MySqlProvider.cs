@@ -144,9 +144,9 @@ namespace ZENSANIA.Data.Access {
                     start = k + 1;
                     // A marker followed by a character other than these table strings is skipped.
                     // Its parameter index still advances, so that parameter gets no name.
-                    if ((command.CommandText.Length >= k + 2) && (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.FromId(1750))) {
-                        if (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.FromId(0)
-                            && command.CommandText.Substring(k + 1, 1) != Resources.StringTable.FromId(150)) {
+                    if ((command.CommandText.Length >= k + 2) && (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(1750))) {
+                        if (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(0)
+                            && command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(150)) {
                             continue;
                         }
                     }
@@ -161,8 +161,8 @@ namespace ZENSANIA.Data.Access {
                         value = p.ToString() + command.Parameters[i].ParameterName;
                         command.Parameters[i].Rewriter = true;
                     }
-                    value = value.Replace(Resources.StringTable.FromId(1426), string.Empty);
-                    value = value.Replace(Resources.StringTable.FromId(1756), string.Empty);
+                    value = value.Replace(Resources.StringTable.GetString(1426), string.Empty);
+                    value = value.Replace(Resources.StringTable.GetString(1756), string.Empty);
                     command.Parameters[i].ParameterName = value;
                     StringBuilder sb = new StringBuilder();
                     // The single marker character is replaced by the full name. Later markers

@@ -49,7 +49,7 @@ namespace ZENSANIA.Data.Linq
             // Padding is depth times indentLevel copies of one unit. For example, depth 2 with
             // indentLevel 4 writes 8 units.
             for (int i = 0, n = depth * indentLevel; i < n; i++)
-                sb.Append(StringTable.AchIqTDxew(0));
+                sb.Append(StringTable.GetString(0));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -124,7 +124,7 @@ namespace ZENSANIA.Data.Linq
                 case (ExpressionType)DbExpressionType.NamedValue:
                     return base.Visit(exp);
                 default:
-                    throw new Exception(string.Format(StringTable.AchIqTDxew(6), exp.NodeType));
+                    throw new Exception(string.Format(StringTable.GetString(6), exp.NodeType));
             }
         }
 
@@ -135,18 +135,18 @@ namespace ZENSANIA.Data.Linq
             if (m.Member.DeclaringType == typeof(string))
             {
                 name = m.Member.Name;
-                if (name == StringTable.AchIqTDxew(116))
+                if (name == StringTable.GetString(116))
                 {
-                    sb.Append(StringTable.AchIqTDxew(5450));
+                    sb.Append(StringTable.GetString(5450));
                     Visit(m.Expression);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
             }
             else if (m.Member.DeclaringType == typeof(DateTime) || m.Member.DeclaringType == typeof(DateTimeOffset))
             {
                 name = m.Member.Name;
-                if (name == StringTable.AchIqTDxew(156) || name == StringTable.AchIqTDxew(168))
+                if (name == StringTable.GetString(156) || name == StringTable.GetString(168))
                 {
                     // These two members are written as the underlying value with no wrapping.
                     Visit(m.Expression);
@@ -156,27 +156,27 @@ namespace ZENSANIA.Data.Linq
                 // Each remaining member maps to its own prefix and a shared suffix; only the last
                 // member uses a different suffix.
                 string prefix = null;
-                string suffix = StringTable.AchIqTDxew(150);
-                if (name == StringTable.AchIqTDxew(216))
-                    prefix = StringTable.AchIqTDxew(5564);
-                else if (name == StringTable.AchIqTDxew(228))
-                    prefix = StringTable.AchIqTDxew(5598);
-                else if (name == StringTable.AchIqTDxew(204))
-                    prefix = StringTable.AchIqTDxew(5530);
-                else if (name == StringTable.AchIqTDxew(260))
-                    prefix = StringTable.AchIqTDxew(5666);
-                else if (name == StringTable.AchIqTDxew(180))
-                    prefix = StringTable.AchIqTDxew(5462);
-                else if (name == StringTable.AchIqTDxew(190))
-                    prefix = StringTable.AchIqTDxew(5496);
-                else if (name == StringTable.AchIqTDxew(286))
-                    prefix = StringTable.AchIqTDxew(5700);
-                else if (name == StringTable.AchIqTDxew(244))
-                    prefix = StringTable.AchIqTDxew(5632);
-                else if (name == StringTable.AchIqTDxew(308))
+                string suffix = StringTable.GetString(150);
+                if (name == StringTable.GetString(216))
+                    prefix = StringTable.GetString(5564);
+                else if (name == StringTable.GetString(228))
+                    prefix = StringTable.GetString(5598);
+                else if (name == StringTable.GetString(204))
+                    prefix = StringTable.GetString(5530);
+                else if (name == StringTable.GetString(260))
+                    prefix = StringTable.GetString(5666);
+                else if (name == StringTable.GetString(180))
+                    prefix = StringTable.GetString(5462);
+                else if (name == StringTable.GetString(190))
+                    prefix = StringTable.GetString(5496);
+                else if (name == StringTable.GetString(286))
+                    prefix = StringTable.GetString(5700);
+                else if (name == StringTable.GetString(244))
+                    prefix = StringTable.GetString(5632);
+                else if (name == StringTable.GetString(308))
                 {
-                    prefix = StringTable.AchIqTDxew(5734);
-                    suffix = StringTable.AchIqTDxew(572);
+                    prefix = StringTable.GetString(5734);
+                    suffix = StringTable.GetString(572);
                 }
 
                 if (prefix != null)
@@ -188,7 +188,7 @@ namespace ZENSANIA.Data.Linq
                 }
             }
 
-            throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(634), m.Member.Name));
+            throw new NotSupportedException(string.Format(StringTable.GetString(634), m.Member.Name));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -199,29 +199,29 @@ namespace ZENSANIA.Data.Linq
 
             if (declaringType == typeof(string))
             {
-                if (name == StringTable.AchIqTDxew(4366))
+                if (name == StringTable.GetString(4366))
                 {
-                    sb.Append(StringTable.AchIqTDxew(1106));
+                    sb.Append(StringTable.GetString(1106));
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(5770));
+                    sb.Append(StringTable.GetString(5770));
                     Visit(m.Arguments[0]);
                     // With one argument only the object and the first argument are written. The
                     // two-argument form writes the object and first argument again before the
                     // second argument.
                     if (m.Arguments.Count != 1)
                     {
-                        sb.Append(StringTable.AchIqTDxew(5784));
+                        sb.Append(StringTable.GetString(5784));
                         Visit(m.Object);
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                         Visit(m.Arguments[0]);
-                        sb.Append(StringTable.AchIqTDxew(992));
+                        sb.Append(StringTable.GetString(992));
                         Visit(m.Arguments[1]);
                     }
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(768))
+                if (name == StringTable.GetString(768))
                 {
                     IList<Expression> args = m.Arguments;
                     // A single array-initializer argument, as in a params call, is expanded so its
@@ -231,27 +231,27 @@ namespace ZENSANIA.Data.Linq
                     for (int i = 0, n = args.Count; i < n; i++)
                     {
                         if (i > 0)
-                            sb.Append(StringTable.AchIqTDxew(992));
+                            sb.Append(StringTable.GetString(992));
                         Visit(args[i]);
                     }
                     return m;
                 }
 
-                string wrapPrefix = name == StringTable.AchIqTDxew(832) ? StringTable.AchIqTDxew(4454)
-                    : name == StringTable.AchIqTDxew(814) ? StringTable.AchIqTDxew(4438)
-                    : name == StringTable.AchIqTDxew(908) ? StringTable.AchIqTDxew(1194)
+                string wrapPrefix = name == StringTable.GetString(832) ? StringTable.GetString(4454)
+                    : name == StringTable.GetString(814) ? StringTable.GetString(4438)
+                    : name == StringTable.GetString(908) ? StringTable.GetString(1194)
                     : null;
                 if (wrapPrefix != null)
                 {
                     sb.Append(wrapPrefix);
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
-                string likeFormat = name == StringTable.AchIqTDxew(748) ? StringTable.AchIqTDxew(4406)
-                    : name == StringTable.AchIqTDxew(704) ? StringTable.AchIqTDxew(4382)
-                    : name == StringTable.AchIqTDxew(728) ? StringTable.AchIqTDxew(4394)
+                string likeFormat = name == StringTable.GetString(748) ? StringTable.GetString(4406)
+                    : name == StringTable.GetString(704) ? StringTable.GetString(4382)
+                    : name == StringTable.GetString(728) ? StringTable.GetString(4394)
                     : null;
                 if (likeFormat != null)
                 {
@@ -261,50 +261,50 @@ namespace ZENSANIA.Data.Linq
                     // therefore be translated only once, or the format is applied again.
                     var pattern = m.Arguments[0] as NamedValueExpression;
                     pattern.Value = Expression.Constant(string.Format(likeFormat, ExpressionEvaluator.ConstantToString(pattern.Value as ConstantExpression)));
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(926));
+                    sb.Append(StringTable.GetString(926));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(784))
+                if (name == StringTable.GetString(784))
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     // The single argument is written twice.
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1002));
+                    sb.Append(StringTable.GetString(1002));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1030));
+                    sb.Append(StringTable.GetString(1030));
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(868))
+                if (name == StringTable.GetString(868))
                 {
-                    sb.Append(StringTable.AchIqTDxew(1106));
+                    sb.Append(StringTable.GetString(1106));
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1124));
+                    sb.Append(StringTable.GetString(1124));
                     // When the second argument is absent, a fixed text takes its place.
                     if (m.Arguments.Count == 2)
                         Visit(m.Arguments[1]);
                     else
-                        sb.Append(StringTable.AchIqTDxew(1140));
-                    sb.Append(StringTable.AchIqTDxew(150));
+                        sb.Append(StringTable.GetString(1140));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(850))
+                if (name == StringTable.GetString(850))
                 {
-                    sb.Append(StringTable.AchIqTDxew(1078));
+                    sb.Append(StringTable.GetString(1078));
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     Visit(m.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
             }
@@ -313,13 +313,13 @@ namespace ZENSANIA.Data.Linq
                 // Only the overload whose second argument is a DateTime is handled. Other
                 // overloads fall through and end in NotSupportedException unless a later name
                 // check matches.
-                if (name == StringTable.AchIqTDxew(1208) && m.Arguments[1].Type == typeof(DateTime))
+                if (name == StringTable.GetString(1208) && m.Arguments[1].Type == typeof(DateTime))
                 {
-                    sb.Append(StringTable.AchIqTDxew(1234));
+                    sb.Append(StringTable.GetString(1234));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     Visit(m.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
             }
@@ -329,87 +329,87 @@ namespace ZENSANIA.Data.Linq
 
                 // These decimal methods are written infix between their two arguments, using the
                 // operator from GetOperator(string).
-                if (isDecimal && (name == StringTable.AchIqTDxew(1256) || name == StringTable.AchIqTDxew(1266)
-                    || name == StringTable.AchIqTDxew(1286) || name == StringTable.AchIqTDxew(1306)
-                    || name == StringTable.AchIqTDxew(1322)))
+                if (isDecimal && (name == StringTable.GetString(1256) || name == StringTable.GetString(1266)
+                    || name == StringTable.GetString(1286) || name == StringTable.GetString(1306)
+                    || name == StringTable.GetString(1322)))
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     WriteValue(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     sb.Append(GetOperator(name));
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     WriteValue(m.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
                 // This decimal method is written as a prefix before its single argument.
-                if (isDecimal && name == StringTable.AchIqTDxew(1344))
+                if (isDecimal && name == StringTable.GetString(1344))
                 {
-                    sb.Append(StringTable.AchIqTDxew(1426));
+                    sb.Append(StringTable.GetString(1426));
                     Visit(m.Arguments[0]);
                     sb.Append("");
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(1360) || name == StringTable.AchIqTDxew(1378)
-                    || (!isDecimal && (name == StringTable.AchIqTDxew(1478) || name == StringTable.AchIqTDxew(1488)
-                        || name == StringTable.AchIqTDxew(1500) || name == StringTable.AchIqTDxew(1512)
-                        || name == StringTable.AchIqTDxew(1524) || name == StringTable.AchIqTDxew(1534)
-                        || name == StringTable.AchIqTDxew(1544) || name == StringTable.AchIqTDxew(1558)
-                        || name == StringTable.AchIqTDxew(1568) || name == StringTable.AchIqTDxew(1578)
-                        || name == StringTable.AchIqTDxew(1590)
-                        || (name == StringTable.AchIqTDxew(1616) && m.Arguments.Count == 1))))
+                if (name == StringTable.GetString(1360) || name == StringTable.GetString(1378)
+                    || (!isDecimal && (name == StringTable.GetString(1478) || name == StringTable.GetString(1488)
+                        || name == StringTable.GetString(1500) || name == StringTable.GetString(1512)
+                        || name == StringTable.GetString(1524) || name == StringTable.GetString(1534)
+                        || name == StringTable.GetString(1544) || name == StringTable.GetString(1558)
+                        || name == StringTable.GetString(1568) || name == StringTable.GetString(1578)
+                        || name == StringTable.GetString(1590)
+                        || (name == StringTable.GetString(1616) && m.Arguments.Count == 1))))
                 {
                     // The emitted function name is the method name upper-cased. Most of these
                     // names qualify only on Math, and the last one only in its one-argument
                     // overload.
                     sb.Append(name.ToUpper());
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
                 // These two-argument forms are taken only from Math, never from decimal.
                 string twoArgPrefix = isDecimal ? null
-                    : name == StringTable.AchIqTDxew(1626) ? StringTable.AchIqTDxew(1650)
-                    : name == StringTable.AchIqTDxew(1602) ? StringTable.AchIqTDxew(1636)
+                    : name == StringTable.GetString(1626) ? StringTable.GetString(1650)
+                    : name == StringTable.GetString(1602) ? StringTable.GetString(1636)
                     : null;
                 if (twoArgPrefix != null)
                 {
                     sb.Append(twoArgPrefix);
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     Visit(m.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
 
-                if (name == StringTable.AchIqTDxew(1392))
+                if (name == StringTable.GetString(1392))
                 {
                     // Two overloads are supported: one argument, or two with an int second
                     // argument. Any other overload falls through.
                     if (m.Arguments.Count == 1)
                     {
-                        sb.Append(StringTable.AchIqTDxew(1432));
+                        sb.Append(StringTable.GetString(1432));
                         Visit(m.Arguments[0]);
-                        sb.Append(StringTable.AchIqTDxew(1448));
+                        sb.Append(StringTable.GetString(1448));
                         return m;
                     }
                     if (m.Arguments.Count == 2 && m.Arguments[1].Type == typeof(int))
                     {
-                        sb.Append(StringTable.AchIqTDxew(1432));
+                        sb.Append(StringTable.GetString(1432));
                         Visit(m.Arguments[0]);
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                         Visit(m.Arguments[1]);
-                        sb.Append(StringTable.AchIqTDxew(150));
+                        sb.Append(StringTable.GetString(150));
                         return m;
                     }
                 }
             }
 
-            if (name == StringTable.AchIqTDxew(1666))
+            if (name == StringTable.GetString(1666))
             {
                 // The call is transparent: only its object is written and its arguments are
                 // dropped.
@@ -417,62 +417,62 @@ namespace ZENSANIA.Data.Linq
                 return m;
             }
 
-            if (name == StringTable.AchIqTDxew(1724))
+            if (name == StringTable.GetString(1724))
             {
                 // Supported shapes are the static form on object with two arguments, or the
                 // instance form with one argument of the object's own type. Other overloads throw.
                 if (m.Method.IsStatic && declaringType == typeof(object))
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(1740));
+                    sb.Append(StringTable.GetString(1740));
                     Visit(m.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
                 if (!m.Method.IsStatic && m.Arguments.Count == 1 && m.Arguments[0].Type == m.Object.Type)
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(m.Object);
-                    sb.Append(StringTable.AchIqTDxew(1740));
+                    sb.Append(StringTable.GetString(1740));
                     Visit(m.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return m;
                 }
-                throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(1850), name));
+                throw new NotSupportedException(string.Format(StringTable.GetString(1850), name));
             }
 
-            if (!m.Method.IsStatic && name == StringTable.AchIqTDxew(2434) && m.Method.ReturnType == typeof(int) && m.Arguments.Count == 1)
+            if (!m.Method.IsStatic && name == StringTable.GetString(2434) && m.Method.ReturnType == typeof(int) && m.Arguments.Count == 1)
             {
                 // Instance int-returning form with one argument. Each operand is written twice in
                 // the result; the static form below does the same with its two arguments.
-                sb.Append(StringTable.AchIqTDxew(2806));
+                sb.Append(StringTable.GetString(2806));
                 Visit(m.Object);
-                sb.Append(StringTable.AchIqTDxew(1740));
+                sb.Append(StringTable.GetString(1740));
                 Visit(m.Arguments[0]);
-                sb.Append(StringTable.AchIqTDxew(5032));
+                sb.Append(StringTable.GetString(5032));
                 Visit(m.Object);
-                sb.Append(StringTable.AchIqTDxew(5062));
+                sb.Append(StringTable.GetString(5062));
                 Visit(m.Arguments[0]);
-                sb.Append(StringTable.AchIqTDxew(5072));
+                sb.Append(StringTable.GetString(5072));
                 return m;
             }
 
-            if (m.Method.IsStatic && name == StringTable.AchIqTDxew(2456) && m.Method.ReturnType == typeof(int) && m.Arguments.Count == 2)
+            if (m.Method.IsStatic && name == StringTable.GetString(2456) && m.Method.ReturnType == typeof(int) && m.Arguments.Count == 2)
             {
-                sb.Append(StringTable.AchIqTDxew(2806));
+                sb.Append(StringTable.GetString(2806));
                 Visit(m.Arguments[0]);
-                sb.Append(StringTable.AchIqTDxew(1740));
+                sb.Append(StringTable.GetString(1740));
                 Visit(m.Arguments[1]);
-                sb.Append(StringTable.AchIqTDxew(5032));
+                sb.Append(StringTable.GetString(5032));
                 Visit(m.Arguments[0]);
-                sb.Append(StringTable.AchIqTDxew(5062));
+                sb.Append(StringTable.GetString(5062));
                 Visit(m.Arguments[1]);
-                sb.Append(StringTable.AchIqTDxew(5072));
+                sb.Append(StringTable.GetString(5072));
                 return m;
             }
 
-            if (name == StringTable.AchIqTDxew(748) && (m.Object ?? m.Arguments[0]).Type != typeof(string))
+            if (name == StringTable.GetString(748) && (m.Object ?? m.Arguments[0]).Type != typeof(string))
             {
                 // The collection, the instance or the static form's first argument, comes from the
                 // constant inside a NamedValueExpression. Its items are written inline as literals
@@ -488,7 +488,7 @@ namespace ZENSANIA.Data.Linq
                 // alternative instead of a list.
                 if (!enumerator.MoveNext())
                 {
-                    sb.Append(StringTable.AchIqTDxew(1834));
+                    sb.Append(StringTable.GetString(1834));
                     return m;
                 }
 
@@ -515,7 +515,7 @@ namespace ZENSANIA.Data.Linq
                     }
                 }
 
-                string quote = StringTable.AchIqTDxew(1756);
+                string quote = StringTable.GetString(1756);
                 var list = new StringBuilder();
                 // Rewinds past the item already consumed by the emptiness test, so every item is
                 // listed.
@@ -523,7 +523,7 @@ namespace ZENSANIA.Data.Linq
                 while (enumerator.MoveNext())
                 {
                     if (list.Length > 0)
-                        list.Append(StringTable.AchIqTDxew(1750));
+                        list.Append(StringTable.GetString(1750));
 
                     // Each item is quoted by its own type, so nullable items and the items of an
                     // object list are quoted as their values are; a null item keeps the item type.
@@ -532,7 +532,7 @@ namespace ZENSANIA.Data.Linq
                     {
                         var date = (DateTime)enumerator.Current;
                         list.Append(quote);
-                        list.Append(date.ToString(StringTable.AchIqTDxew(5116)));
+                        list.Append(date.ToString(StringTable.GetString(5116)));
                         list.Append(quote);
                     }
                     else if (type == typeof(string) || type == typeof(Guid))
@@ -547,7 +547,7 @@ namespace ZENSANIA.Data.Linq
                     else if (enumerator.Current == null)
                     {
                         // Any other null item writes the same text as a null literal.
-                        list.Append(StringTable.AchIqTDxew(2940));
+                        list.Append(StringTable.GetString(2940));
                     }
                     else
                     {
@@ -555,14 +555,14 @@ namespace ZENSANIA.Data.Linq
                     }
                 }
 
-                sb.Append(StringTable.AchIqTDxew(920));
+                sb.Append(StringTable.GetString(920));
                 Visit(m.Object == null ? m.Arguments[1] : m.Arguments[0]);
-                sb.Append(string.Format(StringTable.AchIqTDxew(1812), list.ToString()));
-                sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(string.Format(StringTable.GetString(1812), list.ToString()));
+                sb.Append(StringTable.GetString(150));
                 return m;
             }
 
-            throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(1850), name));
+            throw new NotSupportedException(string.Format(StringTable.GetString(1850), name));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -574,23 +574,23 @@ namespace ZENSANIA.Data.Linq
                 // three times.
                 if (nex.Arguments.Count == 3)
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(nex.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(5810));
+                    sb.Append(StringTable.GetString(5810));
                     Visit(nex.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(5858));
+                    sb.Append(StringTable.GetString(5858));
                     Visit(nex.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(2864));
+                    sb.Append(StringTable.GetString(2864));
                     Visit(nex.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(2880));
-                    sb.Append(StringTable.AchIqTDxew(5810));
+                    sb.Append(StringTable.GetString(2880));
+                    sb.Append(StringTable.GetString(5810));
                     Visit(nex.Arguments[2]);
-                    sb.Append(StringTable.AchIqTDxew(5858));
+                    sb.Append(StringTable.GetString(5858));
                     Visit(nex.Arguments[2]);
-                    sb.Append(StringTable.AchIqTDxew(2864));
+                    sb.Append(StringTable.GetString(2864));
                     Visit(nex.Arguments[2]);
-                    sb.Append(StringTable.AchIqTDxew(2880));
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(2880));
+                    sb.Append(StringTable.GetString(150));
                     return nex;
                 }
 
@@ -598,19 +598,19 @@ namespace ZENSANIA.Data.Linq
                 // argument count go to the base visitor.
                 if (nex.Arguments.Count == 6)
                 {
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     Visit(nex.Arguments[0]);
-                    sb.Append(StringTable.AchIqTDxew(5898));
+                    sb.Append(StringTable.GetString(5898));
                     Visit(nex.Arguments[1]);
-                    sb.Append(StringTable.AchIqTDxew(5898));
+                    sb.Append(StringTable.GetString(5898));
                     Visit(nex.Arguments[2]);
-                    sb.Append(StringTable.AchIqTDxew(5924));
+                    sb.Append(StringTable.GetString(5924));
                     Visit(nex.Arguments[3]);
-                    sb.Append(StringTable.AchIqTDxew(5950));
+                    sb.Append(StringTable.GetString(5950));
                     Visit(nex.Arguments[4]);
-                    sb.Append(StringTable.AchIqTDxew(5950));
+                    sb.Append(StringTable.GetString(5950));
                     Visit(nex.Arguments[5]);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     return nex;
                 }
             }
@@ -643,7 +643,7 @@ namespace ZENSANIA.Data.Linq
                     if (IsBoolean(u.Operand.Type))
                     {
                         sb.Append(op);
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         WriteCondition(u.Operand);
                     }
                     else
@@ -653,7 +653,7 @@ namespace ZENSANIA.Data.Linq
                     }
                     break;
                 default:
-                    throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(2256), u.NodeType));
+                    throw new NotSupportedException(string.Format(StringTable.GetString(2256), u.NodeType));
             }
 
             return u;
@@ -670,34 +670,34 @@ namespace ZENSANIA.Data.Linq
             // wrapping other binary nodes get.
             if (b.NodeType == ExpressionType.Power)
             {
-                sb.Append(StringTable.AchIqTDxew(1650));
+                sb.Append(StringTable.GetString(1650));
                 WriteValue(left);
-                sb.Append(StringTable.AchIqTDxew(1098));
+                sb.Append(StringTable.GetString(1098));
                 WriteValue(right);
-                sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(StringTable.GetString(150));
                 return b;
             }
 
             if (b.NodeType == ExpressionType.Coalesce)
             {
-                sb.Append(StringTable.AchIqTDxew(2342));
+                sb.Append(StringTable.GetString(2342));
                 WriteValue(left);
-                sb.Append(StringTable.AchIqTDxew(1098));
+                sb.Append(StringTable.GetString(1098));
                 // A right-nested chain a ?? (b ?? c) is flattened into one operand list a, b, c
                 // under a single prefix, instead of nesting.
                 while (right.NodeType == ExpressionType.Coalesce)
                 {
                     var rb = (BinaryExpression)right;
                     WriteValue(rb.Left);
-                    sb.Append(StringTable.AchIqTDxew(1098));
+                    sb.Append(StringTable.GetString(1098));
                     right = rb.Right;
                 }
                 WriteValue(right);
-                sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(StringTable.GetString(150));
                 return b;
             }
 
-            sb.Append(StringTable.AchIqTDxew(920));
+            sb.Append(StringTable.GetString(920));
             switch (b.NodeType)
             {
                 case ExpressionType.And:
@@ -709,17 +709,17 @@ namespace ZENSANIA.Data.Linq
                     if (IsBoolean(left.Type))
                     {
                         WriteCondition(left);
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         sb.Append(op);
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         WriteCondition(right);
                     }
                     else
                     {
                         WriteValue(left);
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         sb.Append(op);
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         WriteValue(right);
                     }
                     break;
@@ -735,14 +735,14 @@ namespace ZENSANIA.Data.Linq
                         // followed by the suffix VisitIsNull uses, with no operator; NotEqual puts
                         // the boolean negation before it. The right side is checked first; a null
                         // on the left counts only when the right side is not a constant.
-                        string negation = b.NodeType == ExpressionType.NotEqual ? StringTable.AchIqTDxew(2648) + StringTable.AchIqTDxew(0) : string.Empty;
+                        string negation = b.NodeType == ExpressionType.NotEqual ? StringTable.GetString(2648) + StringTable.GetString(0) : string.Empty;
                         if (right.NodeType == ExpressionType.Constant)
                         {
                             if (((ConstantExpression)right).Value == null)
                             {
                                 sb.Append(negation);
                                 Visit(left);
-                                sb.Append(StringTable.AchIqTDxew(2414));
+                                sb.Append(StringTable.GetString(2414));
                                 break;
                             }
                         }
@@ -750,7 +750,7 @@ namespace ZENSANIA.Data.Linq
                         {
                             sb.Append(negation);
                             Visit(right);
-                            sb.Append(StringTable.AchIqTDxew(2414));
+                            sb.Append(StringTable.GetString(2414));
                             break;
                         }
                     }
@@ -766,13 +766,13 @@ namespace ZENSANIA.Data.Linq
                         var ce = (ConstantExpression)right;
                         if (ce.Value != null && ce.Value.GetType() == typeof(int) && (int)ce.Value == 0)
                         {
-                            if (mc.Method.Name == StringTable.AchIqTDxew(2434) && !mc.Method.IsStatic && mc.Arguments.Count == 1)
+                            if (mc.Method.Name == StringTable.GetString(2434) && !mc.Method.IsStatic && mc.Arguments.Count == 1)
                             {
                                 left = mc.Object;
                                 right = mc.Arguments[0];
                             }
                             else if ((mc.Method.DeclaringType == typeof(string) || mc.Method.DeclaringType == typeof(decimal))
-                                && mc.Method.Name == StringTable.AchIqTDxew(2456) && mc.Method.IsStatic && mc.Arguments.Count == 2)
+                                && mc.Method.Name == StringTable.GetString(2456) && mc.Method.IsStatic && mc.Arguments.Count == 2)
                             {
                                 left = mc.Arguments[0];
                                 right = mc.Arguments[1];
@@ -781,9 +781,9 @@ namespace ZENSANIA.Data.Linq
                     }
 
                     WriteValue(left);
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     sb.Append(op);
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     WriteValue(right);
                     break;
                 case ExpressionType.Add:
@@ -796,29 +796,29 @@ namespace ZENSANIA.Data.Linq
                 case ExpressionType.Modulo:
                 case ExpressionType.ExclusiveOr:
                     WriteValue(left);
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     sb.Append(op);
-                    sb.Append(StringTable.AchIqTDxew(0));
+                    sb.Append(StringTable.GetString(0));
                     WriteValue(right);
                     break;
                 // Shifts have no entry in GetOperator. They use their own joining text and append
                 // one more trailing text after the right operand.
                 case ExpressionType.LeftShift:
                     WriteValue(left);
-                    sb.Append(StringTable.AchIqTDxew(2502));
+                    sb.Append(StringTable.GetString(2502));
                     WriteValue(right);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     break;
                 case ExpressionType.RightShift:
                     WriteValue(left);
-                    sb.Append(StringTable.AchIqTDxew(2474));
+                    sb.Append(StringTable.GetString(2474));
                     WriteValue(right);
-                    sb.Append(StringTable.AchIqTDxew(150));
+                    sb.Append(StringTable.GetString(150));
                     break;
                 default:
-                    throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(2530), b.NodeType));
+                    throw new NotSupportedException(string.Format(StringTable.GetString(2530), b.NodeType));
             }
-            sb.Append(StringTable.AchIqTDxew(150));
+            sb.Append(StringTable.GetString(150));
             return b;
         }
 
@@ -827,18 +827,18 @@ namespace ZENSANIA.Data.Linq
         {
             // Maps decimal method names to infix operators, and unknown names give null. Two names
             // share the text Subtract uses.
-            if (methodName == StringTable.AchIqTDxew(1256))
-                return StringTable.AchIqTDxew(2618);
-            if (methodName == StringTable.AchIqTDxew(1266))
-                return StringTable.AchIqTDxew(1426);
-            if (methodName == StringTable.AchIqTDxew(1286))
-                return StringTable.AchIqTDxew(2624);
-            if (methodName == StringTable.AchIqTDxew(1306))
-                return StringTable.AchIqTDxew(2630);
-            if (methodName == StringTable.AchIqTDxew(1344))
-                return StringTable.AchIqTDxew(1426);
-            if (methodName == StringTable.AchIqTDxew(1322))
-                return StringTable.AchIqTDxew(2636);
+            if (methodName == StringTable.GetString(1256))
+                return StringTable.GetString(2618);
+            if (methodName == StringTable.GetString(1266))
+                return StringTable.GetString(1426);
+            if (methodName == StringTable.GetString(1286))
+                return StringTable.GetString(2624);
+            if (methodName == StringTable.GetString(1306))
+                return StringTable.GetString(2630);
+            if (methodName == StringTable.GetString(1344))
+                return StringTable.GetString(1426);
+            if (methodName == StringTable.GetString(1322))
+                return StringTable.GetString(2636);
             return null;
         }
 
@@ -849,13 +849,13 @@ namespace ZENSANIA.Data.Linq
             {
                 case ExpressionType.Negate:
                 case ExpressionType.NegateChecked:
-                    return StringTable.AchIqTDxew(1426);
+                    return StringTable.GetString(1426);
                 case ExpressionType.UnaryPlus:
-                    return StringTable.AchIqTDxew(2618);
+                    return StringTable.GetString(2618);
                 case ExpressionType.Not:
                     // Picks the text by operand type, with the same test VisitUnary uses to choose
                     // condition or value form.
-                    return IsBoolean(u.Operand.Type) ? StringTable.AchIqTDxew(2648) : StringTable.AchIqTDxew(2642);
+                    return IsBoolean(u.Operand.Type) ? StringTable.GetString(2648) : StringTable.GetString(2642);
                 default:
                     // Other unary nodes get no operator text.
                     return "";
@@ -869,37 +869,37 @@ namespace ZENSANIA.Data.Linq
             {
                 case ExpressionType.Add:
                 case ExpressionType.AddChecked:
-                    return StringTable.AchIqTDxew(2618);
+                    return StringTable.GetString(2618);
                 case ExpressionType.And:
                 case ExpressionType.AndAlso:
-                    return IsBoolean(b.Left.Type) ? StringTable.AchIqTDxew(2658) : StringTable.AchIqTDxew(2364);
+                    return IsBoolean(b.Left.Type) ? StringTable.GetString(2658) : StringTable.GetString(2364);
                 case ExpressionType.Or:
                 case ExpressionType.OrElse:
-                    return IsBoolean(b.Left.Type) ? StringTable.AchIqTDxew(2668) : StringTable.AchIqTDxew(2390);
+                    return IsBoolean(b.Left.Type) ? StringTable.GetString(2668) : StringTable.GetString(2390);
                 case ExpressionType.Equal:
-                    return StringTable.AchIqTDxew(2676);
+                    return StringTable.GetString(2676);
                 case ExpressionType.NotEqual:
-                    return StringTable.AchIqTDxew(2682);
+                    return StringTable.GetString(2682);
                 case ExpressionType.LessThan:
-                    return StringTable.AchIqTDxew(2690);
+                    return StringTable.GetString(2690);
                 case ExpressionType.LessThanOrEqual:
-                    return StringTable.AchIqTDxew(2696);
+                    return StringTable.GetString(2696);
                 case ExpressionType.GreaterThan:
-                    return StringTable.AchIqTDxew(2704);
+                    return StringTable.GetString(2704);
                 case ExpressionType.GreaterThanOrEqual:
-                    return StringTable.AchIqTDxew(2710);
+                    return StringTable.GetString(2710);
                 case ExpressionType.Multiply:
                 case ExpressionType.MultiplyChecked:
-                    return StringTable.AchIqTDxew(2624);
+                    return StringTable.GetString(2624);
                 case ExpressionType.Divide:
-                    return StringTable.AchIqTDxew(2630);
+                    return StringTable.GetString(2630);
                 case ExpressionType.Modulo:
-                    return StringTable.AchIqTDxew(2636);
+                    return StringTable.GetString(2636);
                 case ExpressionType.Subtract:
                 case ExpressionType.SubtractChecked:
-                    return StringTable.AchIqTDxew(1426);
+                    return StringTable.GetString(1426);
                 case ExpressionType.ExclusiveOr:
-                    return StringTable.AchIqTDxew(2718);
+                    return StringTable.GetString(2718);
                 default:
                     return "";
             }
@@ -950,7 +950,7 @@ namespace ZENSANIA.Data.Linq
             // A bool expression that is not a predicate, such as a column or constant, gets a
             // suffix so it can stand where a condition is required.
             if (!IsPredicate(expr))
-                sb.Append(StringTable.AchIqTDxew(2724));
+                sb.Append(StringTable.GetString(2724));
             return expr;
         }
 
@@ -960,9 +960,9 @@ namespace ZENSANIA.Data.Linq
             // A predicate used where a value is needed is wrapped so that it yields a value.
             if (IsPredicate(expr))
             {
-                sb.Append(StringTable.AchIqTDxew(2738));
+                sb.Append(StringTable.GetString(2738));
                 Visit(expr);
-                sb.Append(StringTable.AchIqTDxew(2764));
+                sb.Append(StringTable.GetString(2764));
             }
             else
             {
@@ -979,36 +979,36 @@ namespace ZENSANIA.Data.Linq
             // writes the false branch before the true branch.
             if (IsPredicate(c.Test))
             {
-                sb.Append(StringTable.AchIqTDxew(2806));
+                sb.Append(StringTable.GetString(2806));
                 WriteCondition(c.Test);
-                sb.Append(StringTable.AchIqTDxew(2832));
+                sb.Append(StringTable.GetString(2832));
                 WriteValue(c.IfTrue);
                 Expression ifFalse = c.IfFalse;
                 while (ifFalse != null && ifFalse.NodeType == ExpressionType.Conditional)
                 {
                     var nested = (ConditionalExpression)ifFalse;
-                    sb.Append(StringTable.AchIqTDxew(2848));
+                    sb.Append(StringTable.GetString(2848));
                     WriteCondition(nested.Test);
-                    sb.Append(StringTable.AchIqTDxew(2832));
+                    sb.Append(StringTable.GetString(2832));
                     WriteValue(nested.IfTrue);
                     ifFalse = nested.IfFalse;
                 }
                 if (ifFalse != null)
                 {
-                    sb.Append(StringTable.AchIqTDxew(2864));
+                    sb.Append(StringTable.GetString(2864));
                     WriteValue(ifFalse);
                 }
-                sb.Append(StringTable.AchIqTDxew(2880));
+                sb.Append(StringTable.GetString(2880));
             }
             else
             {
-                sb.Append(StringTable.AchIqTDxew(2894));
+                sb.Append(StringTable.GetString(2894));
                 WriteValue(c.Test);
-                sb.Append(StringTable.AchIqTDxew(2910));
+                sb.Append(StringTable.GetString(2910));
                 WriteValue(c.IfFalse);
-                sb.Append(StringTable.AchIqTDxew(2864));
+                sb.Append(StringTable.GetString(2864));
                 WriteValue(c.IfTrue);
-                sb.Append(StringTable.AchIqTDxew(2880));
+                sb.Append(StringTable.GetString(2880));
             }
             return c;
         }
@@ -1026,7 +1026,7 @@ namespace ZENSANIA.Data.Linq
             if (value == null)
             {
                 // A null value writes a fixed text and nothing else.
-                sb.Append(StringTable.AchIqTDxew(2940));
+                sb.Append(StringTable.GetString(2940));
                 return;
             }
 
@@ -1038,7 +1038,7 @@ namespace ZENSANIA.Data.Linq
                     sb.Append((bool)value ? 1 : 0);
                     break;
                 case TypeCode.String:
-                    string quote = StringTable.AchIqTDxew(1756);
+                    string quote = StringTable.GetString(1756);
                     sb.Append(quote);
                     sb.Append(((string)value).Replace(quote, quote + quote));
                     sb.Append(quote);
@@ -1047,7 +1047,7 @@ namespace ZENSANIA.Data.Linq
                     // Among Object type codes only enums are accepted, written as their int value.
                     // Other objects throw.
                     if (!value.GetType().IsEnum)
-                        throw new NotSupportedException(string.Format(StringTable.AchIqTDxew(2952), value));
+                        throw new NotSupportedException(string.Format(StringTable.GetString(2952), value));
                     sb.Append(Convert.ChangeType(value, typeof(int)));
                     break;
                 default:
@@ -1065,7 +1065,7 @@ namespace ZENSANIA.Data.Linq
                 // Aliases are numbered in first-use order with the current count as suffix, so the
                 // first alias gets 0 and the second gets 1. A TableAlias seen again reuses its
                 // earlier name.
-                name = StringTable.AchIqTDxew(3034) + aliases.Count;
+                name = StringTable.GetString(3034) + aliases.Count;
                 aliases.Add(alias, name);
             }
             return name;
@@ -1078,7 +1078,7 @@ namespace ZENSANIA.Data.Linq
             if (column.Alias != null)
             {
                 sb.Append(GetAliasName(column.Alias));
-                sb.Append(StringTable.AchIqTDxew(3040));
+                sb.Append(StringTable.GetString(3040));
             }
             MappingMetaData.Create(column.Type);
             sb.Append(column.Name);
@@ -1091,12 +1091,12 @@ namespace ZENSANIA.Data.Linq
             // Only a projection of a single column can be written, as a wrapped, indented
             // subquery.
             if (!(proj.Projector is ColumnExpression))
-                throw new NotSupportedException(StringTable.AchIqTDxew(3046));
+                throw new NotSupportedException(StringTable.GetString(3046));
 
-            sb.Append(StringTable.AchIqTDxew(920));
+            sb.Append(StringTable.GetString(920));
             AppendNewLine(WriteMode.Inner);
             Visit(proj.Source);
-            sb.Append(StringTable.AchIqTDxew(150));
+            sb.Append(StringTable.GetString(150));
             // Pops the depth pushed by the Inner newline above, returning to the caller's level.
             Indent(WriteMode.Outer);
             return proj;
@@ -1105,9 +1105,9 @@ namespace ZENSANIA.Data.Linq
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override Expression VisitSelect(SelectExpression select)
         {
-            sb.Append(StringTable.AchIqTDxew(3152));
+            sb.Append(StringTable.GetString(3152));
             if (select.IsDistinct)
-                sb.Append(StringTable.AchIqTDxew(3170));
+                sb.Append(StringTable.GetString(3170));
 
             if (select.Columns.Count > 0)
             {
@@ -1119,7 +1119,7 @@ namespace ZENSANIA.Data.Linq
                     if (column.Expression is RowNumberExpression)
                         continue;
                     if (i > 0)
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                     var c = WriteValue(column.Expression) as ColumnExpression;
                     if (string.IsNullOrEmpty(column.Name))
                         continue;
@@ -1128,7 +1128,7 @@ namespace ZENSANIA.Data.Linq
                     // none.
                     if (c == null || c.Name != column.Name)
                     {
-                        sb.Append(StringTable.AchIqTDxew(0));
+                        sb.Append(StringTable.GetString(0));
                         sb.Append(column.Name);
                     }
                 }
@@ -1137,15 +1137,15 @@ namespace ZENSANIA.Data.Linq
             {
                 // With no declared columns a fixed column text is written. An extra part is added
                 // when this select sits inside a source.
-                sb.Append(StringTable.AchIqTDxew(3208));
+                sb.Append(StringTable.GetString(3208));
                 if (isNested)
-                    sb.Append(StringTable.AchIqTDxew(3222));
+                    sb.Append(StringTable.GetString(3222));
             }
 
             if (select.From != null)
             {
                 AppendNewLine(WriteMode.Same);
-                sb.Append(StringTable.AchIqTDxew(3240));
+                sb.Append(StringTable.GetString(3240));
                 VisitSource(select.From);
             }
 
@@ -1157,7 +1157,7 @@ namespace ZENSANIA.Data.Linq
                 if (between == null || !between.Skip)
                 {
                     AppendNewLine(WriteMode.Same);
-                    sb.Append(StringTable.AchIqTDxew(3254));
+                    sb.Append(StringTable.GetString(3254));
                     WriteCondition(select.Where);
                 }
             }
@@ -1165,11 +1165,11 @@ namespace ZENSANIA.Data.Linq
             if (select.GroupBy != null && select.GroupBy.Count > 0)
             {
                 AppendNewLine(WriteMode.Same);
-                sb.Append(StringTable.AchIqTDxew(3318));
+                sb.Append(StringTable.GetString(3318));
                 for (int i = 0, n = select.GroupBy.Count; i < n; i++)
                 {
                     if (i > 0)
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                     WriteValue(select.GroupBy[i]);
                 }
             }
@@ -1177,22 +1177,22 @@ namespace ZENSANIA.Data.Linq
             if (select.OrderBy != null && select.OrderBy.Count > 0)
             {
                 AppendNewLine(WriteMode.Same);
-                sb.Append(StringTable.AchIqTDxew(3340));
+                sb.Append(StringTable.GetString(3340));
                 for (int i = 0, n = select.OrderBy.Count; i < n; i++)
                 {
                     OrderExpression order = select.OrderBy[i];
                     if (i > 0)
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                     WriteValue(order.Expression);
                     if (order.OrderType != OrderType.Ascending)
-                        sb.Append(StringTable.AchIqTDxew(3362));
+                        sb.Append(StringTable.GetString(3362));
                 }
             }
 
             // Take and the paging text are written last, after the ordering section, in that
             // order.
             if (select.Take != null)
-                sb.Append(string.Format(StringTable.AchIqTDxew(5266), select.Take));
+                sb.Append(string.Format(StringTable.GetString(5266), select.Take));
 
             var page = select.Where as BetweenExpression;
             if (page != null && page.Skip)
@@ -1206,7 +1206,7 @@ namespace ZENSANIA.Data.Linq
                 // ten are returned.
                 start--;
                 end -= start;
-                sb.Append(string.Format(StringTable.AchIqTDxew(5296), start, end));
+                sb.Append(string.Format(StringTable.GetString(5296), start, end));
             }
 
             return select;
@@ -1225,17 +1225,17 @@ namespace ZENSANIA.Data.Linq
                 case DbExpressionType.Table:
                     var table = (TableExpression)source;
                     sb.Append(table.Name);
-                    sb.Append(StringTable.AchIqTDxew(5330));
+                    sb.Append(StringTable.GetString(5330));
                     sb.Append(GetAliasName(table.Alias));
                     break;
                 case DbExpressionType.Select:
                     var select = (SelectExpression)source;
-                    sb.Append(StringTable.AchIqTDxew(920));
+                    sb.Append(StringTable.GetString(920));
                     AppendNewLine(WriteMode.Inner);
                     Visit(select);
                     AppendNewLine(WriteMode.Same);
-                    sb.Append(StringTable.AchIqTDxew(150));
-                    sb.Append(StringTable.AchIqTDxew(5330));
+                    sb.Append(StringTable.GetString(150));
+                    sb.Append(StringTable.GetString(5330));
                     sb.Append(GetAliasName(select.Alias));
                     // Pops the depth pushed for the nested select, so the source that follows
                     // starts at the previous level.
@@ -1245,7 +1245,7 @@ namespace ZENSANIA.Data.Linq
                     VisitJoin((JoinExpression)source);
                     break;
                 default:
-                    throw new InvalidOperationException(StringTable.AchIqTDxew(3376));
+                    throw new InvalidOperationException(StringTable.GetString(3376));
             }
             isNested = saveIsNested;
             return source;
@@ -1261,26 +1261,26 @@ namespace ZENSANIA.Data.Linq
             switch (join.Join)
             {
                 case JoinType.InnerJoin:
-                    sb.Append(StringTable.AchIqTDxew(3442));
+                    sb.Append(StringTable.GetString(3442));
                     break;
                 case JoinType.LeftOuterJoin:
-                    sb.Append(StringTable.AchIqTDxew(3468));
+                    sb.Append(StringTable.GetString(3468));
                     break;
                 case JoinType.RightOuterJoin:
-                    sb.Append(StringTable.AchIqTDxew(3494));
+                    sb.Append(StringTable.GetString(3494));
                     break;
                 case JoinType.CrossJoin:
-                    sb.Append(StringTable.AchIqTDxew(3522));
+                    sb.Append(StringTable.GetString(3522));
                     break;
                 case JoinType.CrossApply:
-                    sb.Append(StringTable.AchIqTDxew(3550));
+                    sb.Append(StringTable.GetString(3550));
                     break;
             }
             VisitSource(join.Right);
             if (join.Condition != null)
             {
                 AppendNewLine(WriteMode.Inner);
-                sb.Append(StringTable.AchIqTDxew(3586));
+                sb.Append(StringTable.GetString(3586));
                 WriteCondition(join.Condition);
                 Indent(WriteMode.Outer);
             }
@@ -1293,17 +1293,17 @@ namespace ZENSANIA.Data.Linq
             switch (aggregateType)
             {
                 case AggregateType.Count:
-                    return StringTable.AchIqTDxew(3596);
+                    return StringTable.GetString(3596);
                 case AggregateType.Sum:
-                    return StringTable.AchIqTDxew(3610);
+                    return StringTable.GetString(3610);
                 case AggregateType.Min:
-                    return StringTable.AchIqTDxew(3620);
+                    return StringTable.GetString(3620);
                 case AggregateType.Max:
-                    return StringTable.AchIqTDxew(3630);
+                    return StringTable.GetString(3630);
                 case AggregateType.Avg:
-                    return StringTable.AchIqTDxew(3640);
+                    return StringTable.GetString(3640);
                 default:
-                    throw new Exception(string.Format(StringTable.AchIqTDxew(3650), aggregateType));
+                    throw new Exception(string.Format(StringTable.GetString(3650), aggregateType));
             }
         }
 
@@ -1319,14 +1319,14 @@ namespace ZENSANIA.Data.Linq
         protected override Expression VisitAggregate(AggregateExpression aggregate)
         {
             sb.Append(GetAggregateName(aggregate.AggregateType));
-            sb.Append(StringTable.AchIqTDxew(920));
+            sb.Append(StringTable.GetString(920));
             if (aggregate.IsDistinct)
-                sb.Append(StringTable.AchIqTDxew(3170));
+                sb.Append(StringTable.GetString(3170));
             if (aggregate.Argument != null)
                 WriteValue(aggregate.Argument);
             else if (RequiresAsterisk(aggregate.AggregateType))
-                sb.Append(StringTable.AchIqTDxew(2624));
-            sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(StringTable.GetString(2624));
+            sb.Append(StringTable.GetString(150));
             return aggregate;
         }
 
@@ -1334,7 +1334,7 @@ namespace ZENSANIA.Data.Linq
         protected override Expression VisitIsNull(IsNullExpression isnull)
         {
             WriteValue(isnull.Expression);
-            sb.Append(StringTable.AchIqTDxew(2414));
+            sb.Append(StringTable.GetString(2414));
             return isnull;
         }
 
@@ -1346,9 +1346,9 @@ namespace ZENSANIA.Data.Linq
                 return between;
 
             WriteValue(between.Expression);
-            sb.Append(StringTable.AchIqTDxew(3758));
+            sb.Append(StringTable.GetString(3758));
             WriteValue(between.Lower);
-            sb.Append(StringTable.AchIqTDxew(3744));
+            sb.Append(StringTable.GetString(3744));
             WriteValue(between.Upper);
             return between;
         }
@@ -1363,11 +1363,11 @@ namespace ZENSANIA.Data.Linq
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override Expression VisitScalar(ScalarExpression subquery)
         {
-            sb.Append(StringTable.AchIqTDxew(920));
+            sb.Append(StringTable.GetString(920));
             AppendNewLine(WriteMode.Inner);
             Visit(subquery.Select);
             AppendNewLine(WriteMode.Same);
-            sb.Append(StringTable.AchIqTDxew(150));
+            sb.Append(StringTable.GetString(150));
             Indent(WriteMode.Outer);
             return subquery;
         }
@@ -1375,11 +1375,11 @@ namespace ZENSANIA.Data.Linq
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected override Expression VisitExists(ExistsExpression exists)
         {
-            sb.Append(StringTable.AchIqTDxew(3780));
+            sb.Append(StringTable.GetString(3780));
             AppendNewLine(WriteMode.Inner);
             Visit(exists.Select);
             AppendNewLine(WriteMode.Same);
-            sb.Append(StringTable.AchIqTDxew(150));
+            sb.Append(StringTable.GetString(150));
             Indent(WriteMode.Outer);
             return exists;
         }
@@ -1388,13 +1388,13 @@ namespace ZENSANIA.Data.Linq
         protected override Expression VisitIn(InExpression @in)
         {
             WriteValue(@in.Expression);
-            sb.Append(StringTable.AchIqTDxew(3798));
+            sb.Append(StringTable.GetString(3798));
             if (@in.Select != null)
             {
                 AppendNewLine(WriteMode.Inner);
                 Visit(@in.Select);
                 AppendNewLine(WriteMode.Same);
-                sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(StringTable.GetString(150));
                 Indent(WriteMode.Outer);
             }
             else if (@in.Values != null)
@@ -1404,10 +1404,10 @@ namespace ZENSANIA.Data.Linq
                 for (int i = 0, n = @in.Values.Count; i < n; i++)
                 {
                     if (i > 0)
-                        sb.Append(StringTable.AchIqTDxew(1098));
+                        sb.Append(StringTable.GetString(1098));
                     WriteValue(@in.Values[i]);
                 }
-                sb.Append(StringTable.AchIqTDxew(150));
+                sb.Append(StringTable.GetString(150));
             }
             return @in;
         }
@@ -1417,7 +1417,7 @@ namespace ZENSANIA.Data.Linq
         {
             // Named values are written as parameter references, a prefix plus the name. Their
             // values are never inlined here.
-            sb.Append(StringTable.AchIqTDxew(5976) + value.Name);
+            sb.Append(StringTable.GetString(5976) + value.Name);
             return value;
         }
     }

@@ -30,7 +30,7 @@ namespace ZENSANIA.Data.Linq {
             text = string.Empty;
             // The split point is the first case-insensitive match of this table string; with no
             // match the whole trimmed text is wrapped.
-            num = commandText.IndexOf(Resources.StringTable.FromId(3818), StringComparison.OrdinalIgnoreCase);
+            num = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
             if (num > -1) {
                 text = commandText.Substring(0, num);
             }
@@ -39,7 +39,7 @@ namespace ZENSANIA.Data.Linq {
             }
             // The count query wraps the text before the split point, so anything from that point
             // on is left out of the count.
-            return Resources.StringTable.FromId(3838) + text + Resources.StringTable.FromId(3886);
+            return Resources.StringTable.GetString(3838) + text + Resources.StringTable.GetString(3886);
         }
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override string GetSkipText(string commandText, int skip, int take) {
@@ -50,7 +50,7 @@ namespace ZENSANIA.Data.Linq {
             }
             string text = string.Empty;
             string text2 = string.Empty;
-            int num = commandText.IndexOf(Resources.StringTable.FromId(3818), StringComparison.OrdinalIgnoreCase);
+            int num = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
             if (num > -1) {
                 text = commandText.Substring(0, num);
                 text2 = commandText.Substring(num, commandText.Length - num);
@@ -60,16 +60,16 @@ namespace ZENSANIA.Data.Linq {
                 // With no split point, the text after the first six characters up to a table
                 // string is read and its first comma-separated item is used in the tail. If that
                 // string is missing, IndexOf gives -1 and Substring throws.
-                string text3 = text.Substring(6, text.IndexOf(Resources.StringTable.FromId(3900), StringComparison.OrdinalIgnoreCase) - 6).Trim();
-                text2 = Resources.StringTable.FromId(5348) + text3.Split(',')[0] + Resources.StringTable.FromId(5372);
+                string text3 = text.Substring(6, text.IndexOf(Resources.StringTable.GetString(3900), StringComparison.OrdinalIgnoreCase) - 6).Trim();
+                text2 = Resources.StringTable.GetString(5348) + text3.Split(',')[0] + Resources.StringTable.GetString(5372);
             }
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(Resources.StringTable.FromId(5386));
-            stringBuilder.Append(Resources.StringTable.FromId(5418));
-            stringBuilder.Append(Resources.StringTable.FromId(5426) + text + Resources.StringTable.FromId(4200));
+            stringBuilder.Append(Resources.StringTable.GetString(5386));
+            stringBuilder.Append(Resources.StringTable.GetString(5418));
+            stringBuilder.Append(Resources.StringTable.GetString(5426) + text + Resources.StringTable.GetString(4200));
             // Skip and take are placed into the text as plain integers, in that order.
-            stringBuilder.Append(Resources.StringTable.FromId(3886) + text2 + Resources.StringTable.FromId(5432) + skip + Resources.StringTable.FromId(1750) + take + Resources.StringTable.FromId(4200));
-            stringBuilder.Append(Resources.StringTable.FromId(4200));
+            stringBuilder.Append(Resources.StringTable.GetString(3886) + text2 + Resources.StringTable.GetString(5432) + skip + Resources.StringTable.GetString(1750) + take + Resources.StringTable.GetString(4200));
+            stringBuilder.Append(Resources.StringTable.GetString(4200));
             return stringBuilder.ToString();
         }
     }
