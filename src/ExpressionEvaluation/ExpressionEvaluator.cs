@@ -20,7 +20,7 @@ namespace ExpressionEvaluation
         /// <summary>
         /// Evaluates the expression and returns its value as an int.
         /// </summary>
-        public static int zTPIN7dOg(BinaryExpression expression)
+        public static int EvaluateToInt(BinaryExpression expression)
         {
             return Convert.ToInt32(Expression.Lambda(expression).Compile().DynamicInvoke(), CultureInfo.InvariantCulture);
         }

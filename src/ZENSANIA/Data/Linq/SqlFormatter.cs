@@ -1198,9 +1198,9 @@ namespace ZENSANIA.Data.Linq
             if (page != null && page.Skip)
             {
                 // The paging bounds must be BinaryExpression nodes that
-                // ExpressionEvaluator.zTPIN7dOg can reduce to ints.
-                int start = ExpressionEvaluator.zTPIN7dOg((BinaryExpression)page.Lower);
-                int end = ExpressionEvaluator.zTPIN7dOg((BinaryExpression)page.Upper);
+                // ExpressionEvaluator.EvaluateToInt can reduce to ints.
+                int start = ExpressionEvaluator.EvaluateToInt((BinaryExpression)page.Lower);
+                int end = ExpressionEvaluator.EvaluateToInt((BinaryExpression)page.Upper);
                 // The inclusive bounds become a count of rows to skip and a count to return.
                 // Bounds 11 and 20 give start 10 and end 20 - 10 = 10, so ten rows are skipped and
                 // ten are returned.
