@@ -83,7 +83,7 @@ namespace ZENSANIA.Data.Access {
             }
             finally {
                 if (command.Rewriter) {
-                    this.InternalRestroeCommand(command);
+                    this.InternalRestoreCommand(command);
                 }
             }
         }
@@ -97,7 +97,7 @@ namespace ZENSANIA.Data.Access {
             }
             finally {
                 if (command.Rewriter) {
-                    this.InternalRestroeCommand(command);
+                    this.InternalRestoreCommand(command);
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace ZENSANIA.Data.Access {
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private void InternalRestroeCommand(DbCommand command) {
+        private void InternalRestoreCommand(DbCommand command) {
             if (command.Parameters == null) {
                 return;
             }
