@@ -139,14 +139,13 @@ namespace ZENSANIA.Data.Access {
                 if (command.CommandText.Length > start) {
                     pos = command.CommandText.IndexOf(old, start);
                 }
-                int k = pos;
-                if (k > -1) {
-                    start = k + 1;
+                if (pos > -1) {
+                    start = pos + 1;
                     // A marker followed by a character other than these table strings is skipped.
                     // Its parameter index still advances, so that parameter gets no name.
-                    if ((command.CommandText.Length >= k + 2) && (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(1750))) {
-                        if (command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(0)
-                            && command.CommandText.Substring(k + 1, 1) != Resources.StringTable.GetString(150)) {
+                    if ((command.CommandText.Length >= pos + 2) && (command.CommandText.Substring(pos + 1, 1) != Resources.StringTable.GetString(1750))) {
+                        if (command.CommandText.Substring(pos + 1, 1) != Resources.StringTable.GetString(0)
+                            && command.CommandText.Substring(pos + 1, 1) != Resources.StringTable.GetString(150)) {
                             continue;
                         }
                     }
@@ -167,9 +166,9 @@ namespace ZENSANIA.Data.Access {
                     StringBuilder sb = new StringBuilder();
                     // The single marker character is replaced by the full name. Later markers
                     // shift, and start is not moved past the inserted name.
-                    sb.Append(command.CommandText.Substring(0, k));
+                    sb.Append(command.CommandText.Substring(0, pos));
                     sb.Append(command.Parameters[i].ParameterName);
-                    sb.Append(command.CommandText.Substring(k + 1, command.CommandText.Length - k - 1));
+                    sb.Append(command.CommandText.Substring(pos + 1, command.CommandText.Length - pos - 1));
                     command.CommandText = sb.ToString();
                 }
             }

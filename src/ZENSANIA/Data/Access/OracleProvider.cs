@@ -188,7 +188,7 @@ namespace ZENSANIA.Data.Access
             count = o.Parameters.Count;
             // The cache key is the text before rewriting, so later calls with the same '?' text
             // can find the rewritten form.
-            key = (string)o.CommandText;
+            key = o.CommandText;
             s = '?';
             r = ':';
             for (i = 0; i < count; i++)
@@ -245,8 +245,7 @@ namespace ZENSANIA.Data.Access
                         // The cached entry holds copies of the names and flags as the rewrite left
                         // them, so ResetParameters does not change them.
                         newStoredCommand.Parameters = o.Parameters.CopyNames();
-                        storedCommand = newStoredCommand;
-                        commands.TryAdd(key, storedCommand);
+                        commands.TryAdd(key, newStoredCommand);
                     }
                 }
             }
@@ -269,9 +268,9 @@ namespace ZENSANIA.Data.Access
                 count = o.Parameters.Count;
                 for (i = 0; i < count; i++)
                 {
-                    if (((List<Parameter>)o.Parameters)[i].Rewriter)
+                    if (o.Parameters[i].Rewriter)
                     {
-                        ((List<Parameter>)o.Parameters)[i].ParameterName = ((List<Parameter>)o.Parameters)[i].ParameterName.Substring(1, ((List<Parameter>)o.Parameters)[i].ParameterName.Length - 1);
+                        o.Parameters[i].ParameterName = o.Parameters[i].ParameterName.Substring(1, o.Parameters[i].ParameterName.Length - 1);
                     }
                 }
             }

@@ -922,9 +922,9 @@ namespace ZENSANIA.Data.Linq
                 case ExpressionType.AndAlso:
                 case ExpressionType.Or:
                 case ExpressionType.OrElse:
-                    return IsBoolean(((BinaryExpression)expr).Type);
+                    return IsBoolean(expr.Type);
                 case ExpressionType.Not:
-                    return IsBoolean(((UnaryExpression)expr).Type);
+                    return IsBoolean(expr.Type);
                 case ExpressionType.Call:
                     return IsBoolean(expr.Type);
                 case ExpressionType.Equal:
