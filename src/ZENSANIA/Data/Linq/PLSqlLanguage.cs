@@ -63,10 +63,10 @@ namespace ZENSANIA.Data.Linq
 
             string q = commandText.Trim();
             var index = q.IndexOf(" ORDER BY ", StringComparison.OrdinalIgnoreCase);
-            string x = index > -1 ? q.Substring(index + 10) : q.Substring(6, q.IndexOf("FROM", StringComparison.OrdinalIgnoreCase) - 6).Trim();
+            string orderBy = index > -1 ? q.Substring(index + 10) : q.Substring(6, q.IndexOf("FROM", StringComparison.OrdinalIgnoreCase) - 6).Trim();
 
             var sb = new StringBuilder();
-            sb.Append("SELECT * FROM ( select OBOJRO_MERCURY.*, ROW_NUMBER() OVER (order by " + x + ") AS OBOJRO_MERCURY_RN from");
+            sb.Append("SELECT * FROM ( select OBOJRO_MERCURY.*, ROW_NUMBER() OVER (order by " + orderBy + ") AS OBOJRO_MERCURY_RN from");
             sb.Append(" (");
             sb.Append(" " + q + " ");
             sb.Append(") OBOJRO_MERCURY) ");

@@ -26,13 +26,13 @@ namespace ZENSANIA.Data.Linq {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override string GetCountText(string commandText) {
             string text;
-            int num;
+            int index;
             text = string.Empty;
             // The split point is the first case-insensitive match of this table string; with no
             // match the whole trimmed text is wrapped.
-            num = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
-            if (num > -1) {
-                text = commandText.Substring(0, num);
+            index = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
+            if (index > -1) {
+                text = commandText.Substring(0, index);
             }
             else {
                 text = commandText.Trim();
@@ -49,26 +49,26 @@ namespace ZENSANIA.Data.Linq {
                 return commandText;
             }
             string text = string.Empty;
-            string text2 = string.Empty;
-            int num = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
-            if (num > -1) {
-                text = commandText.Substring(0, num);
-                text2 = commandText.Substring(num, commandText.Length - num);
+            string tail = string.Empty;
+            int index = commandText.IndexOf(Resources.StringTable.GetString(3818), StringComparison.OrdinalIgnoreCase);
+            if (index > -1) {
+                text = commandText.Substring(0, index);
+                tail = commandText.Substring(index, commandText.Length - index);
             }
             else {
                 text = commandText.Trim();
                 // With no split point, the text after the first six characters up to a table
                 // string is read and its first comma-separated item is used in the tail. If that
                 // string is missing, IndexOf gives -1 and Substring throws.
-                string text3 = text.Substring(6, text.IndexOf(Resources.StringTable.GetString(3900), StringComparison.OrdinalIgnoreCase) - 6).Trim();
-                text2 = Resources.StringTable.GetString(5348) + text3.Split(',')[0] + Resources.StringTable.GetString(5372);
+                string columns = text.Substring(6, text.IndexOf(Resources.StringTable.GetString(3900), StringComparison.OrdinalIgnoreCase) - 6).Trim();
+                tail = Resources.StringTable.GetString(5348) + columns.Split(',')[0] + Resources.StringTable.GetString(5372);
             }
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.Append(Resources.StringTable.GetString(5386));
             stringBuilder.Append(Resources.StringTable.GetString(5418));
             stringBuilder.Append(Resources.StringTable.GetString(5426) + text + Resources.StringTable.GetString(4200));
             // Skip and take are placed into the text as plain integers, in that order.
-            stringBuilder.Append(Resources.StringTable.GetString(3886) + text2 + Resources.StringTable.GetString(5432) + skip + Resources.StringTable.GetString(1750) + take + Resources.StringTable.GetString(4200));
+            stringBuilder.Append(Resources.StringTable.GetString(3886) + tail + Resources.StringTable.GetString(5432) + skip + Resources.StringTable.GetString(1750) + take + Resources.StringTable.GetString(4200));
             stringBuilder.Append(Resources.StringTable.GetString(4200));
             return stringBuilder.ToString();
         }
